@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Micrograph
+{
+  public partial class App : Application
+  {
+  }
+}
