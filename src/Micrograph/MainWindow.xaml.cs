@@ -372,7 +372,6 @@ namespace Micrograph
       Frames_ComboBox.Items.Clear();
       Frames_ListBox.Items.Clear();
       Frames_TextBox.Text = System.IO.Path.GetFileName(MyFileStream.Name);
-      GoToFrame(0);
 
       for ( int frame = 0; frame-MyTiffBitmapDecoder.Frames.Count < 0; frame++ )
       {
@@ -400,6 +399,7 @@ namespace Micrograph
         Frames_ComboBox.Items.Add(Signal_Name.Content);
       }
       Set_Items_IsEnabled(true);
+      Frames_ListBox.SelectedIndex = 0;
     }
 
 
