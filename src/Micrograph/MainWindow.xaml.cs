@@ -766,7 +766,7 @@ namespace Micrograph
     // ZOOM
     private void Zoom_In(object sender, RoutedEventArgs e)
     {
-      if ( Zoom_ComboBox.SelectedIndex <= Zoom_ComboBox.Items.Count )
+      if ( Zoom_ComboBox.SelectedIndex < Zoom_ComboBox.Items.Count-1 )
       {
         if ( Zoom_ComboBox.SelectedIndex == 0 )
         {
@@ -784,7 +784,8 @@ namespace Micrograph
     {
       if ( Zoom_ComboBox.SelectedIndex == 0 )
       {
-        Zoom_ComboBox.SelectedIndex = Get_Zoom_Index()-1;
+        int Zoom_Index = Get_Zoom_Index();  // 0: no level is above the fitted size
+        Zoom_ComboBox.SelectedIndex = ( Zoom_Index == 0 ? Zoom_ComboBox.Items.Count : Zoom_Index ) - 1;
       }
       else
       {
@@ -799,7 +800,7 @@ namespace Micrograph
       int     Found      = 0;
       double  Pixel_Ratio = Get_Pixel_Ratio();
 
-      while ( (Found == 0) && (Zoom_Index < Zoom_ComboBox.Items.Count) )
+      while ( (Found == 0) && (Zoom_Index < Zoom_ComboBox.Items.Count-1) )
       {
         Zoom_Index++;
         if ( Pixel_Ratio < Convert.ToDouble( ((ComboBoxItem)Zoom_ComboBox.Items[Zoom_Index]).Tag.ToString() ) )
