@@ -373,7 +373,7 @@ namespace Micrograph
       Frames_ListBox.Items.Clear();
       Frames_TextBox.Text = System.IO.Path.GetFileName(MyFileStream.Name);
 
-      for ( int frame = 0; frame-MyTiffBitmapDecoder.Frames.Count < 0; frame++ )
+      for ( int frame = 0; frame < MyTiffBitmapDecoder.Frames.Count; frame++ )
       {
         StackPanel        MyItem        = new StackPanel();
         Frames_ListBox.Items.Insert(frame, MyItem);
@@ -382,8 +382,8 @@ namespace Micrograph
         TransformedBitmap ThumbFrame    = new TransformedBitmap();
         ThumbFrame.BeginInit();
         ThumbFrame.Source               = MyTiffBitmapDecoder.Frames[frame];
-        ThumbFrame.Transform            = new ScaleTransform(128.0/(float)MyTiffBitmapDecoder.Frames[frame].PixelWidth, 
-			                                                     128.0/(float)MyTiffBitmapDecoder.Frames[frame].PixelWidth);
+        ThumbFrame.Transform            = new ScaleTransform(128.0/MyTiffBitmapDecoder.Frames[frame].PixelWidth, 
+			                                                     128.0/MyTiffBitmapDecoder.Frames[frame].PixelWidth);
         ThumbFrame.EndInit();
         Image MyList                    = new Image();
         MyList.Source                   = ThumbFrame;
