@@ -695,7 +695,7 @@ namespace Micrograph
     // PANELS
     private void Toggle_Panels_Visibility(object sender, RoutedEventArgs e)  // from submenu only
     {
-      if ( Panels_Menuitem.IsChecked && Panels_Menuitem.IsChecked == true )
+      if ( Panels_Menuitem.IsChecked )
       {
         Panels_Menuitem.IsEnabled                  = false;
         Frames_Panel_Menuitem.IsChecked            = false;
@@ -719,7 +719,7 @@ namespace Micrograph
     // PANELS
     private void Toggle_Toolbars_Visibility(object sender, RoutedEventArgs e)  // from submenu only
     {
-      if ( Toolbars_Menuitem.IsChecked && Toolbars_Menuitem.IsChecked == true )
+      if ( Toolbars_Menuitem.IsChecked )
       {
         Toolbars_Menuitem.IsEnabled                = false;
         Panels_Toolbar_Menuitem.IsChecked          = false;
